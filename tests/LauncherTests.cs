@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
@@ -38,5 +39,60 @@ public class LauncherTests
             else if (i != 3 && i != 19) Assert.Equal(original[i], updated[i]);
         Assert.Equal(0, BitConverter.ToInt16(GameSettings.UpdateConfig(updated, 9, false), 18));
         File.Delete(path);
+    }
+
+    static readonly string Client = Environment.GetEnvironmentVariable("STUB_CLIENT") ?? "run the tests inside stubs/run";
+
+    static string Install(string folder, List<string> messages)
+    {
+        return ClientUpdater.Update(folder, messages.Add).GetAwaiter().GetResult();
+    }
+
+    [Fact]
+    public void PlayInstallsTheClientThenReplacesOnlyWhatChanged()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "client-" + Guid.NewGuid().ToString("N"));
+        var messages = new List<string>();
+        Assert.Equal(Path.Combine(folder, "WELVEREN.exe"), Install(folder, messages));
+        foreach (var file in Directory.GetFiles(Client, "*", SearchOption.AllDirectories))
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(folder, file.Substring(Client.Length + 1))));
+        var players = GameSettings.UpdateConfig(GameSettings.ReadConfig(Path.Combine(folder, "Config.bin")), 10, false);
+        File.WriteAllBytes(Path.Combine(folder, "Config.bin"), players);
+        File.AppendAllText(Path.Combine(Client, "UI", "main.ui"), "v2");
+        messages.Clear();
+        Install(folder, messages);
+        Assert.Contains("Atualizando 1/1: UI/main.ui", messages);
+        Assert.Equal(File.ReadAllText(Path.Combine(Client, "UI", "main.ui")), File.ReadAllText(Path.Combine(folder, "UI", "main.ui")));
+        Assert.Equal(players, File.ReadAllBytes(Path.Combine(folder, "Config.bin")));
+    }
+
+    [Fact]
+    public void MoreThanAHundredPendingFilesComeThroughTheArchive()
+    {
+        var bulk = Path.Combine(Client, "Mesh", "bulk");
+        Directory.CreateDirectory(bulk);
+        for (int i = 0; i < 101; i++) File.WriteAllText(Path.Combine(bulk, i + ".msh"), "mesh " + i);
+        try
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "client-" + Guid.NewGuid().ToString("N"));
+            var messages = new List<string>();
+            Install(folder, messages);
+            Assert.Contains("Preparando instalação...", messages);
+            Assert.DoesNotContain(messages, m => m.StartsWith("Atualizando "));
+            Assert.Equal("mesh 100", File.ReadAllText(Path.Combine(folder, "Mesh", "bulk", "100.msh")));
+        }
+        finally { Directory.Delete(bulk, true); }
+    }
+
+    [Fact]
+    public void ValidateRefusesAPathThatLeavesTheInstallation()
+    {
+        var hash = new string('a', 64);
+        var manifest = new ClientManifest { schema = 1, version = "1", executable = "WELVEREN.exe", archive = "packages/" + hash + ".zip", archiveSha256 = hash, archiveSize = 1,
+            files = new List<ClientFile> { new ClientFile { path = "WELVEREN.exe", sha256 = hash, size = 1 } } };
+        var root = Path.GetTempPath();
+        ClientUpdater.Validate(manifest, root);
+        manifest.files.Add(new ClientFile { path = "Mesh/../../outside.bin", sha256 = hash, size = 1 });
+        Assert.Throws<InvalidDataException>(() => ClientUpdater.Validate(manifest, root));
     }
 }

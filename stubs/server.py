@@ -1,0 +1,123 @@
+#!/usr/bin/env python3
+"""Stand-in for the game's servers, which can't be had here; Python 3 standard library only.
+
+An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 is answered here over TLS,
+with a certificate for that name issued by the local CA that stubs/run makes; every other host is refused.
+updates.example serves the client update API under /api/client-updates/, computed on each request from
+the client folder named by STUB_CLIENT.
+
+Usage: server.py CERT KEY PORT_FILE (the port is written to PORT_FILE once the server listens).
+"""
+import hashlib, http.server, io, json, os, re, socketserver, ssl, sys, zipfile
+
+HOSTS = ("updates.example",)
+CLIENT = os.environ["STUB_CLIENT"]
+TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+
+
+def sha256(data):
+    return hashlib.sha256(data).hexdigest()
+
+
+def content():
+    """The published client as sorted (path with "/", bytes) pairs."""
+    files = []
+    for folder, _, names in os.walk(CLIENT):
+        for name in names:
+            full = os.path.join(folder, name)
+            with open(full, "rb") as f:
+                files.append((os.path.relpath(full, CLIENT).replace(os.sep, "/"), f.read()))
+    return sorted(files)
+
+
+def digest(files):
+    """40 hex digits that change whenever a path or a file's bytes change."""
+    return hashlib.sha1("".join("%s\0%s\n" % (path, sha256(data)) for path, data in files).encode()).hexdigest()
+
+
+def package(files):
+    """A zip of the files that keeps the same bytes while they don't change (fixed dates and order)."""
+    buffer = io.BytesIO()
+    with zipfile.ZipFile(buffer, "w") as archive:
+        for path, data in files:
+            archive.writestr(zipfile.ZipInfo(path, (1980, 1, 1, 0, 0, 0)), data, zipfile.ZIP_DEFLATED)
+    return buffer.getvalue()
+
+
+def client_manifest(files, archive):
+    return {"schema": 1, "version": "1." + digest(files)[:12], "executable": "WELVEREN.exe",
+            "archive": "packages/%s.zip" % sha256(archive), "archiveSha256": sha256(archive), "archiveSize": len(archive),
+            "files": [{"path": path, "sha256": sha256(data), "size": len(data), "preserve": path == "Config.bin"}
+                      for path, data in files]}
+
+
+class Handler(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+    host = None
+
+    def do_CONNECT(self):
+        host, _, port = self.path.rpartition(":")
+        if host not in HOSTS or port != "443":
+            self.send_error(403, "Only the stand-in hosts are served here")
+            return
+        self.send_response(200, "Connection Established")
+        self.end_headers()
+        self.connection = TLS.wrap_socket(self.connection, server_side=True)
+        self.rfile = self.connection.makefile("rb")
+        self.wfile = socketserver._SocketWriter(self.connection)
+        self.host = host
+
+    def log_message(self, *args):
+        pass
+
+    def do_GET(self):
+        self.route()
+
+    def do_POST(self):
+        self.route()
+
+    def send(self, status, body, kind="application/json", headers=()):
+        if isinstance(body, dict):
+            body = json.dumps(body).encode()
+        self.send_response(status)
+        self.send_header("Content-Type", kind)
+        self.send_header("Content-Length", str(len(body)))
+        for name, value in headers:
+            self.send_header(name, value)
+        self.end_headers()
+        self.wfile.write(body)
+
+    def route(self):
+        if self.host is None:
+            self.send_error(403, "Only CONNECT to the stand-in hosts is served here")
+            return
+        path = self.path.split("?")[0]
+        if self.host == "updates.example" and self.command == "GET" and path.startswith("/api/client-updates/"):
+            self.client_updates(path[len("/api/client-updates/"):])
+        else:
+            self.send(404, {"message": "Não encontrado."})
+
+    def client_updates(self, name):
+        files = content()
+        archive = package(files)
+        if name == "manifest.json":
+            return self.send(200, client_manifest(files, archive))
+        if name == "packages/%s.zip" % sha256(archive):
+            return self.send(200, archive, "application/zip")
+        match = re.fullmatch("objects/([0-9a-f]{64})", name)
+        found = [data for _, data in files if match and sha256(data) == match.group(1)]
+        if found:
+            return self.send(200, found[0], "application/octet-stream")
+        self.send(404, {"message": "Não encontrado."})
+
+
+def main(cert, key, port_file):
+    TLS.load_cert_chain(cert, key)
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
+    with open(port_file, "w") as f:
+        f.write(str(server.server_address[1]))
+    server.serve_forever()
+
+
+if __name__ == "__main__":
+    main(*sys.argv[1:])
