@@ -1,18 +1,21 @@
 #!/usr/bin/env python3
 """Stand-in for the game's servers, which can't be had here; Python 3 standard library only.
 
-An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 is answered here over TLS,
-with a certificate for that name issued by the local CA that stubs/run makes; every other host is refused.
-updates.example serves the client update API under /api/client-updates/, computed on each request from
-the client folder named by STUB_CLIENT.
+An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 and game-portal.example:443 is answered here
+over TLS, with a certificate for those names issued by the local CA that stubs/run makes; every other host is
+refused. updates.example serves the client update API under /api/client-updates/, computed on each request
+from the client folder named by STUB_CLIENT; game-portal.example serves the account routes /api/csrf and
+/api/accounts, keeping accounts in memory for the server's life.
 
 Usage: server.py CERT KEY PORT_FILE (the port is written to PORT_FILE once the server listens).
 """
-import hashlib, http.server, io, json, os, re, socketserver, ssl, sys, zipfile
+import hashlib, http.cookies, http.server, io, json, os, re, secrets, socketserver, ssl, sys, threading, zipfile
 
-HOSTS = ("updates.example",)
+HOSTS = ("updates.example", "game-portal.example")
+PORTAL = "https://game-portal.example"
 CLIENT = os.environ["STUB_CLIENT"]
 TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+ACCOUNTS, ACCOUNTS_LOCK = {}, threading.Lock()
 
 
 def sha256(data):
@@ -94,6 +97,11 @@ class Handler(http.server.BaseHTTPRequestHandler):
         path = self.path.split("?")[0]
         if self.host == "updates.example" and self.command == "GET" and path.startswith("/api/client-updates/"):
             self.client_updates(path[len("/api/client-updates/"):])
+        elif self.host == "game-portal.example" and (self.command, path) == ("GET", "/api/csrf"):
+            token = secrets.token_urlsafe(32)
+            self.send(200, {"token": token}, headers=[("Set-Cookie", "csrf=%s; Path=/; Secure; HttpOnly" % token)])
+        elif self.host == "game-portal.example" and (self.command, path) == ("POST", "/api/accounts"):
+            self.send(*self.create_account())
         else:
             self.send(404, {"message": "Não encontrado."})
 
@@ -109,6 +117,31 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if found:
             return self.send(200, found[0], "application/octet-stream")
         self.send(404, {"message": "Não encontrado."})
+
+    def create_account(self):
+        """(status, answer) for a POST /api/accounts, whose rules are those the launcher's Register writes."""
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        cookie = http.cookies.SimpleCookie(self.headers.get("Cookie", ""))
+        token = cookie["csrf"].value if "csrf" in cookie else None
+        if token is None or self.headers.get("X-WELVEREN-CSRF") != token or self.headers.get("Origin") != PORTAL:
+            return 403, {"message": "Sessão expirada. Tente novamente."}
+        try:
+            account = json.loads(body)
+            name, password, confirm, website = (account[key] for key in ("name", "password", "confirm", "website"))
+        except (ValueError, KeyError, TypeError):
+            return 400, {"message": "Pedido inválido."}
+        if website != "" or not all(isinstance(value, str) for value in (name, password, confirm)):
+            return 400, {"message": "Pedido inválido."}
+        if not re.fullmatch("[A-Za-z0-9]{4,12}", name) or not re.fullmatch("[!-~]{8,12}", password):
+            return 400, {"message": "O login deve ter de 4 a 12 letras ou números e a senha de 8 a 12 caracteres."}
+        if confirm != password:
+            return 400, {"message": "As senhas não conferem."}
+        with ACCOUNTS_LOCK:
+            if name.lower() in ACCOUNTS:
+                return 409, {"message": "Este login já está em uso. Escolha outro."}
+            salt = secrets.token_bytes(16)
+            ACCOUNTS[name.lower()] = (name, salt, hashlib.pbkdf2_hmac("sha256", password.encode(), salt, 100000))
+        return 201, {"message": "Conta %s criada. Bem-vindo ao WELVEREN!" % name}
 
 
 def main(cert, key, port_file):

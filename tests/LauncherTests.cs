@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -94,5 +95,47 @@ public class LauncherTests
         ClientUpdater.Validate(manifest, root);
         manifest.files.Add(new ClientFile { path = "Mesh/../../outside.bin", sha256 = hash, size = 1 });
         Assert.Throws<InvalidDataException>(() => ClientUpdater.Validate(manifest, root));
+    }
+
+    static T Field<T>(Form form, string name)
+    {
+        return (T)typeof(Launcher).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+    }
+
+    /// <summary>
+    /// Fills the form's fields and runs Register as its button does, pumping messages until it ends;
+    /// true when it ended at once, without asking the portal.
+    /// </summary>
+    static bool Register(Form form, string login, string password, string confirmation)
+    {
+        Field<TextBox>(form, "login").Text = login;
+        Field<TextBox>(form, "password").Text = password;
+        Field<TextBox>(form, "confirmation").Text = confirmation;
+        var task = (Task)typeof(Launcher).GetMethod("Register", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+        var atOnce = task.IsCompleted;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); !task.IsCompleted && DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+        Application.DoEvents();
+        Assert.True(task.IsCompleted);
+        return atOnce;
+    }
+
+    [Fact]
+    public void CreateMyAccountShowsThePortalsAnswer()
+    {
+        using (var form = (Form)Activator.CreateInstance(typeof(Launcher), true))
+        {
+            form.Show();
+            var result = Field<Label>(form, "result");
+            var login = "u" + Guid.NewGuid().ToString("N").Substring(0, 9);
+            Register(form, login, "Senha#123", "Senha#123");
+            Assert.Equal("Conta " + login + " criada. Bem-vindo ao WELVEREN!", result.Text);
+            Assert.Equal(Color.LightGreen, result.ForeColor);
+            Assert.Equal("", Field<TextBox>(form, "password").Text + Field<TextBox>(form, "confirmation").Text);
+            Register(form, login.ToUpperInvariant(), "Outra#456", "Outra#456");
+            Assert.Equal("Este login já está em uso. Escolha outro.", result.Text);
+            Assert.Equal(Color.LightSalmon, result.ForeColor);
+            Assert.True(Register(form, "v" + login.Substring(1), "Senha#123", "Senha#124"));
+            Assert.Equal("Confira o login e as senhas. Elas devem ser iguais.", result.Text);
+        }
     }
 }
