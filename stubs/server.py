@@ -3,19 +3,25 @@
 
 An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 and game-portal.example:443 is answered here
 over TLS, with a certificate for those names issued by the local CA that stubs/run makes; every other host is
-refused. updates.example serves the client update API under /api/client-updates/, computed on each request
-from the client folder named by STUB_CLIENT; game-portal.example serves the account routes /api/csrf and
+refused. updates.example serves the client update API under /api/client-updates/ and the beta channel (the
+release envelope /channels/beta.json, signed with the stand-in key stubs/publisher.xml, and its files under
+/channels/beta/, with Range), all computed on each request from the client folder named by STUB_CLIENT;
+game-portal.example serves the account routes /api/csrf and
 /api/accounts, keeping accounts in memory for the server's life.
 
 Usage: server.py CERT KEY PORT_FILE (the port is written to PORT_FILE once the server listens).
 """
-import hashlib, http.cookies, http.server, io, json, os, re, secrets, socketserver, ssl, sys, threading, zipfile
+import base64, datetime, hashlib, http.cookies, http.server, io, json, os, re, secrets, socketserver, ssl, sys, threading, urllib.parse, zipfile
+import xml.etree.ElementTree as ElementTree
 
 HOSTS = ("updates.example", "game-portal.example")
 PORTAL = "https://game-portal.example"
 CLIENT = os.environ["STUB_CLIENT"]
 TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 ACCOUNTS, ACCOUNTS_LOCK = {}, threading.Lock()
+KEY = os.path.join(os.path.dirname(os.path.abspath(__file__)), "publisher.xml")
+CHANNEL = "https://updates.example/channels/beta/"
+RELEASE, RELEASE_LOCK = {"commit": None, "sequence": 0, "envelope": None}, threading.Lock()
 
 
 def sha256(data):
@@ -52,6 +58,37 @@ def client_manifest(files, archive):
             "archive": "packages/%s.zip" % sha256(archive), "archiveSha256": sha256(archive), "archiveSize": len(archive),
             "files": [{"path": path, "sha256": sha256(data), "size": len(data), "preserve": path == "Config.bin"}
                       for path, data in files]}
+
+
+def sign(payload):
+    """RSA PKCS#1 v1.5 signature over SHA-256 of the payload with the stand-in publisher key."""
+    key = {part.tag: int.from_bytes(base64.b64decode(part.text), "big") for part in ElementTree.parse(KEY).getroot()}
+    size = (key["Modulus"].bit_length() + 7) // 8
+    digest_info = bytes.fromhex("3031300d060960864801650304020105000420") + hashlib.sha256(payload).digest()
+    block = b"\0\1" + b"\xff" * (size - len(digest_info) - 3) + b"\0" + digest_info
+    return pow(int.from_bytes(block, "big"), key["D"], key["Modulus"]).to_bytes(size, "big")
+
+
+def channel(files):
+    """The signed envelope of the release of the files: the same content keeps the same bytes, and changed
+    content gets a higher sequence, since the launcher refuses a lower one and a second payload under one."""
+    commit = digest(files)
+    with RELEASE_LOCK:
+        if RELEASE["commit"] != commit:
+            now = datetime.datetime.now(datetime.timezone.utc).replace(microsecond=0)
+            sequence = max(int(now.timestamp() * 1000), RELEASE["sequence"] + 1)
+            release = {"schema": 1, "project": "welveren-tmp", "version": "1.%d" % sequence, "sequence": sequence,
+                       "sourceCommit": commit, "protocol": "tmp-769-postgres-v1", "minLauncher": 1,
+                       "publishedAt": now.isoformat(), "expiresAt": (now + datetime.timedelta(days=30)).isoformat(),
+                       "downloadBaseUrl": CHANNEL, "executable": "WELVEREN.exe",
+                       "files": [{"path": path, "size": len(data), "sha256": sha256(data), "preserve": path == "Config.bin"}
+                                 for path, data in files],
+                       "gameHost": "localhost", "statusUrl": "https://game-portal.example/status",
+                       "serverMask": base64.b64encode(hashlib.sha512(commit.encode()).digest()).decode()}
+            payload = json.dumps(release).encode()
+            envelope = {"payload": base64.b64encode(payload).decode(), "signature": base64.b64encode(sign(payload)).decode()}
+            RELEASE.update(commit=commit, sequence=sequence, envelope=json.dumps(envelope).encode())
+        return RELEASE["envelope"]
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -97,6 +134,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
         path = self.path.split("?")[0]
         if self.host == "updates.example" and self.command == "GET" and path.startswith("/api/client-updates/"):
             self.client_updates(path[len("/api/client-updates/"):])
+        elif self.host == "updates.example" and (self.command, path) == ("GET", "/channels/beta.json"):
+            self.send(200, channel(content()))
+        elif self.host == "updates.example" and self.command == "GET" and path.startswith("/channels/beta/"):
+            self.release_file(urllib.parse.unquote(path[len("/channels/beta/"):]))
         elif self.host == "game-portal.example" and (self.command, path) == ("GET", "/api/csrf"):
             token = secrets.token_urlsafe(32)
             self.send(200, {"token": token}, headers=[("Set-Cookie", "csrf=%s; Path=/; Secure; HttpOnly" % token)])
@@ -117,6 +158,18 @@ class Handler(http.server.BaseHTTPRequestHandler):
         if found:
             return self.send(200, found[0], "application/octet-stream")
         self.send(404, {"message": "Não encontrado."})
+
+    def release_file(self, name):
+        """A published file, from the offset of a "Range: bytes=START-" request with 206, whole otherwise."""
+        data = dict(content()).get(name)
+        if data is None:
+            return self.send(404, {"message": "Não encontrado."})
+        match = re.fullmatch(r"bytes=(\d+)-", self.headers.get("Range", ""))
+        start = int(match.group(1)) if match else 0
+        if match and start < len(data):
+            range_ = "bytes %d-%d/%d" % (start, len(data) - 1, len(data))
+            return self.send(206, data[start:], "application/octet-stream", [("Content-Range", range_)])
+        self.send(200, data, "application/octet-stream")
 
     def create_account(self):
         """(status, answer) for a POST /api/accounts, whose rules are those the launcher's Register writes."""
