@@ -148,15 +148,15 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def client_updates(self, name):
         files = content()
-        archive = package(files)
-        if name == "manifest.json":
-            return self.send(200, client_manifest(files, archive))
-        if name == "packages/%s.zip" % sha256(archive):
-            return self.send(200, archive, "application/zip")
         match = re.fullmatch("objects/([0-9a-f]{64})", name)
         found = [data for _, data in files if match and sha256(data) == match.group(1)]
         if found:
             return self.send(200, found[0], "application/octet-stream")
+        archive = package(files) if name == "manifest.json" or name.startswith("packages/") else b""
+        if name == "manifest.json":
+            return self.send(200, client_manifest(files, archive))
+        if name == "packages/%s.zip" % sha256(archive):
+            return self.send(200, archive, "application/zip")
         self.send(404, {"message": "Não encontrado."})
 
     def release_file(self, name):
