@@ -1,13 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the game's servers, which can't be had here; Python 3 standard library only.
 
-An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 and game-portal.example:443 is answered here
-over TLS, with a certificate for those names issued by the local CA that stubs/run makes; every other host is
-refused. updates.example serves the client update API under /api/client-updates/ and the beta channel (the
-release envelope /channels/beta.json, signed with the stand-in key stubs/publisher.xml, and its files under
-/channels/beta/, with Range), all computed on each request from the client folder named by STUB_CLIENT;
-game-portal.example serves the account routes /api/csrf and
-/api/accounts, keeping accounts in memory for the server's life.
+An HTTP proxy bound to 127.0.0.1 on a free port. CONNECT to updates.example:443 and game-portal.example:443
+is answered here over TLS, with a certificate for those names issued by the local CA that stubs/run makes;
+every other host is refused. updates.example serves the client update API under /api/client-updates/ and the
+beta channel (the release envelope /channels/beta.json, signed with the stand-in key stubs/publisher.xml, and
+its files under /channels/beta/, with Range), all computed on each request from the client folder named by
+STUB_CLIENT; game-portal.example serves the account routes /api/csrf and /api/accounts, keeping accounts in
+memory for the server's life.
 
 Usage: server.py CERT KEY PORT_FILE (the port is written to PORT_FILE once the server listens).
 """
@@ -76,7 +76,7 @@ def channel(files):
     with RELEASE_LOCK:
         if RELEASE["commit"] != commit:
             now = datetime.datetime.now(datetime.timezone.utc).replace(microsecond=0)
-            sequence = max(int(now.timestamp() * 1000), RELEASE["sequence"] + 1)
+            sequence = max(int(now.timestamp()), RELEASE["sequence"] + 1)
             release = {"schema": 1, "project": "welveren-tmp", "version": "1.%d" % sequence, "sequence": sequence,
                        "sourceCommit": commit, "protocol": "tmp-769-postgres-v1", "minLauncher": 1,
                        "publishedAt": now.isoformat(), "expiresAt": (now + datetime.timedelta(days=30)).isoformat(),
