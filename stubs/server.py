@@ -83,7 +83,7 @@ def channel(files):
                        "downloadBaseUrl": CHANNEL, "executable": "WELVEREN.exe",
                        "files": [{"path": path, "size": len(data), "sha256": sha256(data), "preserve": path == "Config.bin"}
                                  for path, data in files],
-                       "gameHost": "localhost", "statusUrl": "https://game-portal.example/status",
+                       "gameHost": "localhost", "statusUrl": PORTAL + "/status",
                        "serverMask": base64.b64encode(hashlib.sha512(commit.encode()).digest()).decode()}
             payload = json.dumps(release).encode()
             envelope = {"payload": base64.b64encode(payload).decode(), "signature": base64.b64encode(sign(payload)).decode()}
@@ -152,10 +152,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
         found = [data for _, data in files if match and sha256(data) == match.group(1)]
         if found:
             return self.send(200, found[0], "application/octet-stream")
-        archive = package(files) if name == "manifest.json" or name.startswith("packages/") else b""
         if name == "manifest.json":
-            return self.send(200, client_manifest(files, archive))
-        if name == "packages/%s.zip" % sha256(archive):
+            return self.send(200, client_manifest(files, package(files)))
+        archive = package(files) if name.startswith("packages/") else None
+        if archive is not None and name == "packages/%s.zip" % sha256(archive):
             return self.send(200, archive, "application/zip")
         self.send(404, {"message": "Não encontrado."})
 
