@@ -19,7 +19,7 @@ public class LauncherTests
             form.Show();
             Application.DoEvents();
             Assert.True(form.IsHandleCreated);
-            var artwork = (Image)typeof(Launcher).GetField("artwork", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            var artwork = Field<Image>(form, "artwork");
             Assert.True(artwork.Width > 1400 && artwork.Height > 1000);
         }
     }
