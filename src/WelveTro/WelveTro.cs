@@ -51,7 +51,7 @@ namespace WelveTro
         }
         public static string Safe(string directory, string relative)
         {
-            if (string.IsNullOrEmpty(relative) || relative.Length > 220 || relative.Contains("\\") || relative.StartsWith("/") || relative.Contains(":") || System.Linq.Enumerable.Any(relative, c => c < 32)) throw new Exception("Caminho inválido no manifesto.");
+            if (string.IsNullOrEmpty(relative) || relative.Length > 220 || relative.Contains("\\") || relative.StartsWith("/") || relative.Contains(":") || relative.Any(c => c < 32)) throw new Exception("Caminho inválido no manifesto.");
             // Each segment is checked separately. Empty, dot, trailing-dot or trailing-space names
             // and reserved device names like CON or COM1.txt are refused, because Windows treats
             // them specially.
@@ -138,7 +138,7 @@ namespace WelveTro
                 // statusUrl must be ASCII and at most 63 bytes, and the mask must decode to
                 // exactly 64 bytes. ServerConfig relies on both lengths when it fills its fixed
                 // buffers.
-                Https(r.statusUrl); if (Encoding.ASCII.GetByteCount(r.statusUrl) > 63 || System.Linq.Enumerable.Any(r.statusUrl, c => c > 127) || Convert.FromBase64String(r.serverMask ?? "").Length != 64) throw new Exception("Configuração TMP inválida.");
+                Https(r.statusUrl); if (Encoding.ASCII.GetByteCount(r.statusUrl) > 63 || r.statusUrl.Any(c => c > 127) || Convert.FromBase64String(r.serverMask ?? "").Length != 64) throw new Exception("Configuração TMP inválida.");
             }
         }
         State ReadState()
@@ -226,7 +226,7 @@ namespace WelveTro
                 // Fast path: when the recorded manifest matches and every non-preserved file still
                 // hashes correctly, nothing is staged. Preserved files only need to exist, because
                 // players may edit them.
-                if (active != null && Directory.Exists(active) && state.manifestHash == manifestHash && System.Linq.Enumerable.All(r.files, f => f.preserve ? File.Exists(Safe(active, f.path)) : Valid(Safe(active, f.path), f))) { progress("Instalação verificada. Pronto para jogar.", 100); return active; }
+                if (active != null && Directory.Exists(active) && state.manifestHash == manifestHash && r.files.All(f => f.preserve ? File.Exists(Safe(active, f.path)) : Valid(Safe(active, f.path), f))) { progress("Instalação verificada. Pronto para jogar.", 100); return active; }
                 // Staging is keyed by manifest hash, so an interrupted update for the same release
                 // reuses files that already validate.
                 var staging = Safe(root, "staging/" + manifestHash); Directory.CreateDirectory(staging);
@@ -264,16 +264,16 @@ namespace WelveTro
         {
             if (string.IsNullOrEmpty(r.gameHost)) return;
             // Only IPv4 addresses are used. The first A record wins.
-            var ip = System.Linq.Enumerable.FirstOrDefault(System.Net.Dns.GetHostAddresses(r.gameHost), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            var ip = Dns.GetHostAddresses(r.gameHost).FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
             if (ip == null) throw new Exception("Não foi possível resolver o servidor do jogo. Confira a conexão.");
             var list = new byte[7040];
-            var url = System.Text.Encoding.ASCII.GetBytes(r.statusUrl); var host = System.Text.Encoding.ASCII.GetBytes(ip.ToString());
+            var url = Encoding.ASCII.GetBytes(r.statusUrl); var host = Encoding.ASCII.GetBytes(ip.ToString());
             Array.Copy(url, list, url.Length); Array.Copy(host, 0, list, 64, host.Length);
             var mask = Convert.FromBase64String(r.serverMask);
             // Each byte has a mask byte added, modulo 256, with the mask taken in reverse order.
             // Example: bytes 0 and 64 both use mask[63], and byte 1 uses mask[62].
             for (int i = 0; i < list.Length; i++) list[i] = (byte)(list[i] + mask[63 - (i % 64)]);
-            var sn = new byte[143]; System.Text.Encoding.ASCII.GetBytes("WELVEREN TMP").CopyTo(sn, 0); System.Text.Encoding.ASCII.GetBytes("WELVEREN TMP").CopyTo(sn, 9); BitConverter.GetBytes(1).CopyTo(sn, 99);
+            var sn = new byte[143]; Encoding.ASCII.GetBytes("WELVEREN TMP").CopyTo(sn, 0); Encoding.ASCII.GetBytes("WELVEREN TMP").CopyTo(sn, 9); BitConverter.GetBytes(1).CopyTo(sn, 99);
             foreach (var name in new[] { "serverlist.bin", "sn.bin" }) RejectLinks(Path.Combine(active, name));
             File.WriteAllBytes(Path.Combine(active, "serverlist.bin"), list);
             File.WriteAllBytes(Path.Combine(active, "sn.bin"), sn);
