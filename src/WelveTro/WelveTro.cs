@@ -132,7 +132,7 @@ namespace WelveTro
             // The executable must be one of the listed files, end in .exe and not be marked
             // preserve. A preserved file is copied from the old version without hash checks, so
             // the launched binary would go unverified.
-            if (!seen.Contains(r.executable) || !r.executable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || !Array.Find(r.files, f => string.Equals(f.path, r.executable, StringComparison.OrdinalIgnoreCase)).preserve == false) throw new Exception("Executável ausente ou preservável no manifesto.");
+            if (!seen.Contains(r.executable) || !r.executable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || Array.Find(r.files, f => string.Equals(f.path, r.executable, StringComparison.OrdinalIgnoreCase)).preserve) throw new Exception("Executável ausente ou preservável no manifesto.");
             if (!string.IsNullOrEmpty(r.gameHost)) {
                 if (Uri.CheckHostName(r.gameHost) == UriHostNameType.Unknown || r.gameHost.Length > 253) throw new Exception("Servidor do jogo inválido.");
                 // statusUrl must be ASCII and at most 63 bytes, and the mask must decode to
