@@ -15,7 +15,7 @@ internal static string SafePath(string root,string relative){
 if(string.IsNullOrEmpty(relative)||relative.Length>180||relative.Contains("\\")||relative.Contains(":")||relative.StartsWith("/")||relative.EndsWith("/"))throw new InvalidDataException("Caminho de atualização inválido.");
 foreach(var part in relative.Split('/'))if(part=="."||part==".."||part.Length==0||part.EndsWith(".")||part.EndsWith(" ")||part.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Regex.IsMatch(part,"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(\\.|$)",RegexOptions.IgnoreCase))throw new InvalidDataException("Caminho de atualização inválido.");
 // The trailing separator stops a sibling such as "Game2" from matching the "Game" prefix.
-var full=Path.GetFullPath(root); var prefix=full.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var candidate=Path.GetFullPath(Path.Combine(prefix,relative.Replace('/',Path.DirectorySeparatorChar)));
+var prefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var candidate=Path.GetFullPath(Path.Combine(prefix,relative.Replace('/',Path.DirectorySeparatorChar)));
 if(!candidate.StartsWith(prefix,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Caminho fora da instalação.");
 // Every ancestor up to the installation root must be a real folder, not a link.
 for(var parent=Path.GetDirectoryName(candidate);parent!=null;parent=Path.GetDirectoryName(parent)){if(Directory.Exists(parent) && (File.GetAttributes(parent)&FileAttributes.ReparsePoint)!=0)throw new IOException("A pasta de instalação contém um link. Escolha uma pasta normal.");if(string.Equals(parent,prefix.TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase))break;}
@@ -84,7 +84,7 @@ string raw;using(var r=await client.GetAsync(Endpoint+"manifest.json"))
 r.EnsureSuccessStatusCode();
 // Rejects an oversized list before reading the body. The check on the string below covers replies
 // without Content-Length.
-long? length=r.Content.Headers.ContentLength;if(length.GetValueOrDefault()>8388608 && length.HasValue)throw new InvalidDataException("Lista muito grande.");
+if(r.Content.Headers.ContentLength>8388608)throw new InvalidDataException("Lista muito grande.");
 raw=await r.Content.ReadAsStringAsync();
 }
 if(raw.Length>8388608)throw new InvalidDataException("Lista muito grande.");
