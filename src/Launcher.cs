@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -183,7 +184,7 @@ internal sealed class Launcher : Form
                     using (HttpResponseMessage session = await client.GetAsync(Portal + "/api/csrf"))
                     {
                         session.EnsureSuccessStatusCode();
-                        var token = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(await session.Content.ReadAsStringAsync());
+                        var token = serializer.Deserialize<Dictionary<string, object>>(await session.Content.ReadAsStringAsync());
                         // The token header is added only after the GET succeeds, and it is sent on
                         // every later request from this client.
                         client.DefaultRequestHeaders.Add("X-WELVEREN-CSRF", (string)token["token"]);
@@ -202,7 +203,7 @@ internal sealed class Launcher : Form
                         // The body is read whatever the status, so the server's message is shown
                         // for refusals too. A body that is not JSON or has no "message" throws
                         // into the catch below.
-                        var body = serializer.Deserialize<System.Collections.Generic.Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
+                        var body = serializer.Deserialize<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
                         result.Text = (string)body["message"];
                         result.ForeColor = response.IsSuccessStatusCode ? Color.LightGreen : Color.LightSalmon;
                     }
@@ -222,7 +223,7 @@ internal sealed class Launcher : Form
         // Progress callbacks can arrive after the form is closed; they are dropped then.
         // BeginInvoke queues the update without blocking the caller.
         if (IsDisposed) return;
-        if (InvokeRequired) BeginInvoke((Delegate)action); else action();
+        if (InvokeRequired) BeginInvoke(action); else action();
     }
 
     private void SetProgress(int value)
