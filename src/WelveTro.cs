@@ -53,8 +53,7 @@ sealed class GameSettings : Form {
         BackColor = Color.FromArgb(28, 19, 14);
         ForeColor = Color.WhiteSmoke;
 
-        var title = new Label { Text = "Tela do jogo", AutoSize = true, Location = new Point(24, 20), Font = new Font("Georgia", 18) };
-        Controls.Add(title);
+        Controls.Add(new Label { Text = "Tela do jogo", AutoSize = true, Location = new Point(24, 20), Font = new Font("Georgia", 18) });
         Controls.Add(new Label { Text = "Resolução e cores", AutoSize = true, Location = new Point(24, 68) });
         resolution = new ComboBox();
         resolution.SetBounds(24, 96, 420, 30);

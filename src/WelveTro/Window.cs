@@ -7,8 +7,8 @@ namespace WelveTro { public sealed class Window : Form {
  static readonly string Settings=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"WELVEREN TMP Launcher","install-path.txt");
  readonly string manifest; readonly TextBox directory=new TextBox(); readonly Label status=new Label(); readonly ProgressBar progress=new ProgressBar(); readonly Button update=new Button(); readonly Button play=new Button();
  public Window(string manifestUrl){manifest=manifestUrl;Text="WELVEREN TMP — Launcher";ClientSize=new Size(670,285);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(22,26,34);ForeColor=Color.White;Font=new Font("Segoe UI",10F);
- Label title=new Label{Text="WELVEREN TMP",Font=new Font("Segoe UI",24F,FontStyle.Bold),Location=new Point(24,18),AutoSize=true};Controls.Add(title);
- Label where=new Label{Text="Pasta de instalação",Location=new Point(26,82),AutoSize=true};Controls.Add(where);
+ Controls.Add(new Label{Text="WELVEREN TMP",Font=new Font("Segoe UI",24F,FontStyle.Bold),Location=new Point(24,18),AutoSize=true});
+ Controls.Add(new Label{Text="Pasta de instalação",Location=new Point(26,82),AutoSize=true});
  // A saved path is used only if it is rooted, and any read error is swallowed so a bad settings
  // file falls back to the default folder.
  directory.SetBounds(26,108,520,28);directory.Text=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"WELVEREN TMP");try{if(File.Exists(Settings)){var installation=File.ReadAllText(Settings);if(Path.IsPathRooted(installation))directory.Text=Path.GetFullPath(installation);}}catch{}Controls.Add(directory);
