@@ -173,7 +173,7 @@ namespace WelveTro
         /// <summary>
         /// Each segment is escaped separately so that the "/" separators survive.
         /// </summary>
-        static string Url(Release r, ReleaseFile f) { var b = Https(r.downloadBaseUrl); return new Uri(b, string.Join("/", f.path.Split('/').Select(Uri.EscapeDataString))).AbsoluteUri; }
+        static string Url(Release r, ReleaseFile f) { return new Uri(Https(r.downloadBaseUrl), string.Join("/", f.path.Split('/').Select(Uri.EscapeDataString))).AbsoluteUri; }
         void Download(Release r, ReleaseFile f, string target, int fileNumber, int fileCount)
         {
             var part = target + ".part"; RejectLinks(part); Directory.CreateDirectory(Path.GetDirectoryName(target));
