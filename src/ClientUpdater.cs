@@ -92,11 +92,11 @@ var ser=new JavaScriptSerializer();ser.MaxJsonLength=8388608;var m=ser.Deseriali
 progress("Conferindo o pacote de atualização...");await Task.Run(delegate{Validate(m,directory);});
 progress("Verificando os arquivos do jogo...");percent(0);
 var pending=await Task.Run(delegate{var list=new List<ClientFile>();int files=m.files.Count;var visualThrottle=Stopwatch.StartNew();
-for(int q=0;q<files;q++){var f=m.files[q];
+for(int i=0;i<files;i++){var f=m.files[i];
 // A preserved file, which can only be Config.bin, is downloaded only when it is missing. An
 // existing copy is kept whatever its hash.
 if(!(f.preserve&&File.Exists(SafePath(directory,f.path)))&&!Matches(SafePath(directory,f.path),f))list.Add(f);
-if(visualThrottle.ElapsedMilliseconds>250||q==files-1){progress("Verificando os arquivos do jogo: "+(q+1)+" de "+files);percent((q+1)*100/files);visualThrottle.Restart();}
+if(visualThrottle.ElapsedMilliseconds>250||i==files-1){progress("Verificando os arquivos do jogo: "+(i+1)+" de "+files);percent((i+1)*100/files);visualThrottle.Restart();}
 }return list;});
 // Nothing to replace, so the running-game check is not needed.
 if(pending.Count==0){percent(100);progress("Cliente atualizado · "+m.version);return SafePath(directory,m.executable);}
@@ -108,10 +108,10 @@ var cleanup=true;try{
 // use the batch archive, where the fixed archive cost is justified.
 if(pending.Count<=100)
 {
-for(int q=0;q<pending.Count;q++)
+for(int i=0;i<pending.Count;i++)
 {
-var f=pending[q];
-progress("Atualizando "+(q+1)+"/"+pending.Count+": "+f.path);percent(q*100/pending.Count);
+var f=pending[i];
+progress("Atualizando "+(i+1)+"/"+pending.Count+": "+f.path);percent(i*100/pending.Count);
 var target=SafePath(staging,"new/"+f.path);
 Directory.CreateDirectory(Path.GetDirectoryName(target));
 // Objects are addressed by their SHA-256, and each one is hashed again after download.
