@@ -4,6 +4,6 @@ namespace WelveTro { public static class Program { [STAThread] public static int
  /// Checks a local manifest file against the built-in key and prints the id that Verify returns; a
  /// failure throws and Main turns it into exit code 1.
  /// </summary>
- static int Verify(string[] a){var engine=new Engine(a[2],Build.PublicKey,null);string id;engine.Verify(File.ReadAllBytes(a[1]),out id);Console.WriteLine("Assinatura e contrato válidos: "+id);return 0;}
+ static int Verify(string[] args){var engine=new Engine(args[2],Build.PublicKey,null);string id;engine.Verify(File.ReadAllBytes(args[1]),out id);Console.WriteLine("Assinatura e contrato válidos: "+id);return 0;}
  static Engine Engine(string directory,Action<string,int> report){return new Engine(directory,Build.PublicKey,report);}
 }}
